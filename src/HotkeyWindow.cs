@@ -27,6 +27,15 @@ internal sealed class HotkeyWindow : NativeWindow, IDisposable
 
     public void Dispose()
     {
-        DestroyHandle();
+        // Mono's X11 backend can only destroy the windows of controls and throws for this one;
+        // there the handle is released and the window goes with the connection.
+        if (Type.GetType("Mono.Runtime") is null)
+        {
+            DestroyHandle();
+        }
+        else
+        {
+            ReleaseHandle();
+        }
     }
 }
