@@ -146,14 +146,15 @@ internal sealed class LauncherApplicationContext : ApplicationContext
         {
             _startupManager.SetEnabled(newSettings.StartAtLogin);
 
-            _settings = new LauncherSettings
+            var savedSettings = new LauncherSettings
             {
                 Shortcut = newSettings.Shortcut,
                 StartAtLogin = newSettings.StartAtLogin,
                 Language = newSettings.Language,
                 CoverMonitor = newSettings.CoverMonitor,
             };
-            _settingsStore.Save(_settings);
+            _settingsStore.Save(savedSettings);
+            _settings = savedSettings;
             _trayIconController.UpdateShortcut(_settings.Shortcut);
             return null;
         }
