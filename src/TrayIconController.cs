@@ -14,7 +14,7 @@ namespace BusySimulatorLauncher;
 internal sealed class TrayIconController : IDisposable
 {
     private readonly NotifyIcon _notifyIcon;
-    private readonly IEnumerable<string> _hotkeys;
+    private IEnumerable<string> _hotkeys;
     private readonly Action _onToggle;
     private readonly Action _onSettings;
     private readonly Action _onOpenDownload;
@@ -65,13 +65,17 @@ internal sealed class TrayIconController : IDisposable
         // Must be set before BuildMenu so the rebuilt menu includes the update entries.
         _updateResult = result;
         _notifyIcon.Text = "PanicMode update available";
+        _notifyIcon.ContextMenuStrip?.Dispose();
         _notifyIcon.ContextMenuStrip = BuildMenu();
         ShowBalloonTip(6000, "PanicMode update available", result.Message, System.Windows.Forms.ToolTipIcon.Info);
     }
 
     public void UpdateShortcut(string shortcut)
     {
-        // Shows only this one shortcut in place of the stored hotkey list.
+        // Stores and shows only this one shortcut in place of the hotkey list, so later rebuilds
+        // keep it.
+        _hotkeys = [shortcut];
+        _notifyIcon.ContextMenuStrip?.Dispose();
         _notifyIcon.ContextMenuStrip = BuildMenu([shortcut]);
     }
 
@@ -79,6 +83,7 @@ internal sealed class TrayIconController : IDisposable
     {
         // Hiding the icon first stops a stale icon from lingering in the tray.
         _notifyIcon.Visible = false;
+        _notifyIcon.ContextMenuStrip?.Dispose();
         _notifyIcon.Dispose();
     }
 
