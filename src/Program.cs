@@ -1,9 +1,3 @@
-using System.Buffers.Binary;
-using System.IO.Compression;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Threading.Channels;
-
 namespace BusySimulatorLauncher;
 
 internal static class Program
