@@ -76,7 +76,7 @@ internal sealed class TrayIconController : IDisposable
         // keep it.
         _hotkeys = [shortcut];
         _notifyIcon.ContextMenuStrip?.Dispose();
-        _notifyIcon.ContextMenuStrip = BuildMenu([shortcut]);
+        _notifyIcon.ContextMenuStrip = BuildMenu();
     }
 
     public void Dispose()
@@ -87,7 +87,7 @@ internal sealed class TrayIconController : IDisposable
         _notifyIcon.Dispose();
     }
 
-    private ContextMenuStrip BuildMenu(IEnumerable<string>? hotkeys = null)
+    private ContextMenuStrip BuildMenu()
     {
         var menu = new ContextMenuStrip();
         var root = new ToolStripMenuItem("PanicMode Launcher") { Enabled = false };
@@ -106,7 +106,7 @@ internal sealed class TrayIconController : IDisposable
         menu.Items.Add(toggle);
         menu.Items.Add(new ToolStripSeparator());
 
-        foreach (var hotkey in hotkeys ?? _hotkeys)
+        foreach (var hotkey in _hotkeys)
         {
             menu.Items.Add(new ToolStripMenuItem($"Hotkey: {PrettyHotkey(hotkey)}") { Enabled = false });
         }
